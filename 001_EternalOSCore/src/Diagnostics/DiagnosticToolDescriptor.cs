@@ -1,0 +1,13 @@
+using EternalOS.Core.Safety;
+
+namespace EternalOS.Core.Diagnostics;
+
+/// <summary>
+/// RiskLevel must be Safe for the registry to accept the tool.
+/// </summary>
+public sealed record DiagnosticToolDescriptor(
+    DiagnosticToolId Id,
+    string NameResourceKey,
+    string DescriptionResourceKey,
+    string Category,
+    RiskLevel RiskLevel);
