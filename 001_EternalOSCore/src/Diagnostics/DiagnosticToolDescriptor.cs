@@ -3,7 +3,7 @@ using EternalOS.Core.Safety;
 namespace EternalOS.Core.Diagnostics;
 
 /// <summary>
-/// RiskLevel must be Safe for the registry to accept the tool.
+/// RiskLevel must be ReadOnly for the registry to accept the tool.
 /// </summary>
 public sealed record DiagnosticToolDescriptor(
     DiagnosticToolId Id,

@@ -4,7 +4,7 @@ using EternalOS.Core.Safety;
 namespace EternalOS.Core.Diagnostics;
 
 /// <summary>
-/// Holds tools by ID and accepts only tools whose descriptor risk level is Safe.
+/// Holds tools by ID and accepts only tools whose descriptor risk level is ReadOnly.
 /// </summary>
 public sealed class DiagnosticToolRegistry
 {
@@ -18,8 +18,8 @@ public sealed class DiagnosticToolRegistry
         foreach (var tool in tools)
         {
             ArgumentNullException.ThrowIfNull(tool);
-            // Any risk level other than Safe rejects the whole registration, not just that tool.
-            if (tool.Descriptor.RiskLevel != RiskLevel.Safe)
+            // Any risk level other than ReadOnly rejects the whole registration, not just that tool.
+            if (tool.Descriptor.RiskLevel != RiskLevel.ReadOnly)
             {
                 throw new ArgumentException(
                     $"Diagnostic tool '{tool.Descriptor.Id}' must be read-only.", nameof(tools));

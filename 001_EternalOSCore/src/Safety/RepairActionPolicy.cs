@@ -12,8 +12,8 @@ public static class RepairActionPolicy
         return riskLevel switch
         {
             RiskLevel.ReadOnly => true,
-            RiskLevel.LowImpactChange => false,
-            RiskLevel.CriticalChange => false,
+            RiskLevel.SafeChange => false,
+            RiskLevel.SystemChange => false,
             _ => throw new ArgumentOutOfRangeException(
                 nameof(riskLevel),
                 riskLevel,

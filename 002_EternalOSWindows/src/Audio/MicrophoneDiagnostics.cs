@@ -17,15 +17,6 @@ public sealed record AudioCaptureDeviceSnapshot(
     bool IsEnabled,
     bool IsDefault);
 
-public sealed record MicrophoneSnapshot(
-    string PrivacyState,
-    string AudioServiceStatus,
-    string AudioEndpointBuilderStatus,
-    AudioCaptureDeviceSnapshot? DefaultCaptureDevice,
-    ImmutableArray<AudioCaptureDeviceSnapshot> CaptureDevices,
-    ImmutableArray<string> ActiveCaptureSessionProcesses,
-    ImmutableArray<string> ProbeErrors);
-
 public sealed class MicrophoneDiagnosisEngine
 {
     /// <summary>
@@ -53,11 +44,11 @@ public sealed class MicrophoneDiagnosisEngine
         new Rule(
             "audio.no_capture_devices",
             "Diagnosis_NoCaptureDevices",
-            DiagnosisConfidence.Likely),
+            DiagnosisConfidence.High),
         new Rule(
             "audio.no_default_capture_device",
             "Diagnosis_NoDefaultMicrophone",
-            DiagnosisConfidence.Likely));
+            DiagnosisConfidence.High));
 
     public Diagnosis Diagnose(DiagnosticResult result)
     {
@@ -122,7 +113,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             "Tool_Microphone_Name",
             "Tool_Microphone_Description",
             "audio",
-            RiskLevel.Safe);
+            RiskLevel.ReadOnly);
     }
 
     public DiagnosticToolDescriptor Descriptor { get; }
@@ -172,11 +163,11 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
                 .Select(static code => new DiagnosticError(
                     code,
                     "Diagnostic_ProbePartUnavailable",
-                    IsRecoverable: true))
+                    IsTransient: true))
                 .ToImmutableArray(),
             Duration = stopwatch.Elapsed,
             Timestamp = DateTimeOffset.UtcNow,
-            PrivacyClassification = PrivacyClassification.Metadata
+            PrivacyClassification = PrivacyClassification.SystemMetadata
         };
     }
 
@@ -199,37 +190,37 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
                 "number",
                 "Evidence_MicrophoneDeviceCount",
                 snapshot.CaptureDevices.Length.ToString(CultureInfo.InvariantCulture),
-                PrivacyClassification.Metadata),
+                PrivacyClassification.SystemMetadata),
             new DiagnosticEvidence(
                 "audio.microphone.default_device",
                 "device",
                 "Evidence_DefaultMicrophone",
                 defaultDevice?.Name ?? "None",
-                PrivacyClassification.Metadata),
+                PrivacyClassification.SystemMetadata),
             new DiagnosticEvidence(
                 "audio.microphone.disabled_count",
                 "number",
                 "Evidence_DisabledMicrophoneCount",
                 disabledCount.ToString(CultureInfo.InvariantCulture),
-                PrivacyClassification.Metadata),
+                PrivacyClassification.SystemMetadata),
             new DiagnosticEvidence(
                 "audio.service.audiosrv",
                 "service_state",
                 "Evidence_AudioService",
                 snapshot.AudioServiceStatus,
-                PrivacyClassification.Metadata),
+                PrivacyClassification.SystemMetadata),
             new DiagnosticEvidence(
                 "audio.service.endpoint_builder",
                 "service_state",
                 "Evidence_EndpointBuilderService",
                 snapshot.AudioEndpointBuilderStatus,
-                PrivacyClassification.Metadata),
+                PrivacyClassification.SystemMetadata),
             new DiagnosticEvidence(
                 "audio.microphone.privacy",
                 "privacy_state",
                 "Evidence_MicrophonePrivacy",
                 snapshot.PrivacyState,
-                PrivacyClassification.Metadata)
+                PrivacyClassification.SystemMetadata)
         ];
     }
 
@@ -247,7 +238,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             findings.Add(new DiagnosticFinding(
                 "audio.no_capture_devices",
                 "Finding_NoCaptureDevices",
-                FindingSeverity.Problem,
+                FindingSeverity.Error,
                 ["audio.microphone.device_count"]));
         }
         else
@@ -270,7 +261,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
                 findings.Add(new DiagnosticFinding(
                     "audio.default_capture_disabled",
                     "Finding_DefaultMicrophoneDisabled",
-                    FindingSeverity.Problem,
+                    FindingSeverity.Error,
                     [
                         "audio.microphone.default_device",
                         "audio.microphone.disabled_count"
@@ -287,7 +278,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             findings.Add(new DiagnosticFinding(
                 "audio.service_not_running",
                 "Finding_AudioServiceStopped",
-                FindingSeverity.Problem,
+                FindingSeverity.Error,
                 ["audio.service.audiosrv"]));
         }
 
@@ -298,7 +289,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             findings.Add(new DiagnosticFinding(
                 "audio.endpoint_builder_not_running",
                 "Finding_EndpointBuilderStopped",
-                FindingSeverity.Problem,
+                FindingSeverity.Error,
                 ["audio.service.endpoint_builder"]));
         }
 
@@ -309,7 +300,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             findings.Add(new DiagnosticFinding(
                 "audio.microphone_privacy_denied",
                 "Finding_MicrophonePrivacyDenied",
-                FindingSeverity.Problem,
+                FindingSeverity.Error,
                 ["audio.microphone.privacy"]));
         }
 

@@ -1,17 +1,11 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using EternalOS.Core.Sensing;
 using Microsoft.Win32;
 using ServiceProcess = System.ServiceProcess;
 using WindowsDevices = Windows.Devices;
 using WindowsMedia = Windows.Media;
 
 namespace EternalOS.Windows.Audio;
-
-public interface IMicrophoneProbe
-{
-	Task<MicrophoneSnapshot> CaptureAsync(CancellationToken cancellationToken);
-}
 
 public sealed class WindowsMicrophoneProbe : IMicrophoneProbe
 {
