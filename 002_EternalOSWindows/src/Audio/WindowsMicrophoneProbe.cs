@@ -74,6 +74,13 @@ public sealed class WindowsMicrophoneProbe : IMicrophoneProbe
 	private static async Task<ImmutableArray<AudioCaptureDeviceSnapshot>> ReadCaptureDevicesAsync(
 		CancellationToken cancellationToken)
 	{
+		// WinRT activation needs COM: on another host it fails and leaves a finalizer that ends the
+		// process at the next collection, so the read is refused before any WinRT type is touched.
+		if (!OperatingSystem.IsWindows())
+		{
+			throw new PlatformNotSupportedException("Audio capture devices can only be read on Windows.");
+		}
+
 		// The default ID is compared case-insensitively, so exactly matching devices get IsDefault
 		// true; with no default device none do.
 		var defaultId = WindowsMedia.Devices.MediaDevice.GetDefaultAudioCaptureId(
