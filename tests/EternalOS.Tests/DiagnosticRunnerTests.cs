@@ -122,12 +122,20 @@ public sealed class DiagnosticRunnerTests
     {
         var running = 0;
         var highest = 0;
+        var counter = new object();
         async Task<DiagnosticResult> Execute(string id)
         {
-            var now = Interlocked.Increment(ref running);
-            InterlockedMax(ref highest, now);
+            lock (counter)
+            {
+                highest = Math.Max(highest, ++running);
+            }
+
             await Task.Delay(50);
-            Interlocked.Decrement(ref running);
+            lock (counter)
+            {
+                running--;
+            }
+
             return TestTool.ResultFor(id);
         }
 
@@ -139,15 +147,6 @@ public sealed class DiagnosticRunnerTests
 
         Assert.All(results, result => Assert.Equal(DiagnosticStatus.Succeeded, result.Status));
         Assert.Equal(2, highest);
-    }
-
-    private static void InterlockedMax(ref int target, int value)
-    {
-        int current;
-        while ((current = Volatile.Read(ref target)) < value &&
-               Interlocked.CompareExchange(ref target, value, current) != current)
-        {
-        }
     }
 
     [Fact]
