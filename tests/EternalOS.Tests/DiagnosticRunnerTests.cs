@@ -72,9 +72,11 @@ public sealed class DiagnosticRunnerTests
         var runner = new DiagnosticRunner(
             registry, new DiagnosticRunOptions { MaximumConcurrency = 16, PerToolTimeout = TimeSpan.FromMilliseconds(200) });
 
-        var results = await runner.RunAsync(Context, Plan("slow", "ok", "unavailable", "throws", "foreign"), progress);
+        var plan = Plan("slow", "ok", "unavailable", "throws", "foreign");
 
-        Assert.Equal(["slow", "ok", "unavailable", "throws", "foreign"], results.Select(result => result.ToolId.Value));
+        var results = await runner.RunAsync(Context, plan, progress);
+
+        Assert.Equal(plan, results.Select(result => result.ToolId));
         Assert.Equal(
             [DiagnosticStatus.Cancelled, DiagnosticStatus.Succeeded, DiagnosticStatus.NotApplicable, DiagnosticStatus.Failed, DiagnosticStatus.Failed],
             results.Select(result => result.Status));
@@ -85,17 +87,17 @@ public sealed class DiagnosticRunnerTests
         Assert.True(results[1].Duration < TimeSpan.FromMinutes(1));
 
         var reports = progress.Reports.ToArray();
-        foreach (var id in new[] { "slow", "ok", "unavailable", "throws", "foreign" })
+        foreach (var id in plan)
         {
             Assert.Equal(
                 [DiagnosticProgressStage.Queued, DiagnosticProgressStage.Running],
-                reports.Where(report => report.ToolId.Value == id).Take(2).Select(report => report.Stage));
+                reports.Where(report => report.ToolId == id).Take(2).Select(report => report.Stage));
         }
 
         var terminal = reports.Where(report => report.Stage > DiagnosticProgressStage.Running).ToArray();
         Assert.Equal(
             [DiagnosticProgressStage.Cancelled, DiagnosticProgressStage.Completed, DiagnosticProgressStage.Unavailable, DiagnosticProgressStage.Failed, DiagnosticProgressStage.Failed],
-            Plan("slow", "ok", "unavailable", "throws", "foreign").Select(id => terminal.Single(report => report.ToolId == id).Stage));
+            plan.Select(id => terminal.Single(report => report.ToolId == id).Stage));
         Assert.Equal([1, 2, 3, 4, 5], terminal.Select(report => report.CompletedCount).Order());
         Assert.All(reports, report => Assert.Equal(5, report.TotalCount));
     }
