@@ -77,11 +77,11 @@ public sealed class MicrophoneDiagnosticsTests
     public async Task ProbeErrors_MakeThePartialRunIncomplete()
     {
         var (result, diagnosis) = await RunAsync(new MicrophoneSnapshot(
-            TwoDevices, "Unknown", "Unknown", "Unknown", ["audio_services_unavailable", "microphone_privacy_unavailable"]));
+            [], "Unknown", "Unknown", "Unknown", ["audio_devices_unavailable", "audio_services_unavailable", "microphone_privacy_unavailable"]));
 
         Assert.Equal(DiagnosticStatus.Partial, result.Status);
         Assert.Equal(
-            [("audio_services_unavailable", true), ("microphone_privacy_unavailable", true)],
+            [("audio_devices_unavailable", true), ("audio_services_unavailable", true), ("microphone_privacy_unavailable", true)],
             result.Errors.Select(error => (error.Code, error.IsTransient)));
         Assert.Empty(result.Findings);
         Assert.Equal(("audio.microphone_unknown", "Diagnosis_MicrophoneIncomplete"), (diagnosis.CauseId, diagnosis.TitleResourceKey));
@@ -93,7 +93,6 @@ public sealed class MicrophoneDiagnosticsTests
     [InlineData("ok", "Running", "Stopped", "Allowed", "audio.endpoint_builder_not_running", DiagnosisConfidence.Confirmed, "audio.service.endpoint_builder")]
     [InlineData("none", "Running", "Running", "Allowed", "audio.no_capture_devices", DiagnosisConfidence.High, "audio.microphone.device_count")]
     [InlineData("no_default", "Running", "Running", "Allowed", "audio.no_default_capture_device", DiagnosisConfidence.High, "audio.microphone.default_device")]
-    [InlineData("unreadable", "Running", "Running", "Allowed", "audio.no_default_capture_device", DiagnosisConfidence.High, "audio.microphone.default_device")]
     public async Task Diagnose_ReportsTheFirstRuleByPriority(
         string devices, string audioService, string endpointBuilder, string privacy, string cause, DiagnosisConfidence confidence, string evidenceIds)
     {
@@ -104,9 +103,7 @@ public sealed class MicrophoneDiagnosticsTests
             "no_default" => [new("id-1", "Headset", IsEnabled: true, IsDefault: false)],
             _ => [],
         };
-        ImmutableArray<string> errors = devices == "unreadable" ? ["audio_devices_unavailable"] : [];
-
-        var (_, diagnosis) = await RunAsync(new MicrophoneSnapshot(captureDevices, audioService, endpointBuilder, privacy, errors));
+        var (_, diagnosis) = await RunAsync(new MicrophoneSnapshot(captureDevices, audioService, endpointBuilder, privacy, []));
 
         Assert.Equal((cause, confidence), (diagnosis.CauseId, diagnosis.Confidence));
         Assert.Equal(evidenceIds.Split(','), diagnosis.EvidenceIds);

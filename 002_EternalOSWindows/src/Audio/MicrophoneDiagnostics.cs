@@ -230,8 +230,7 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
             ImmutableArray.CreateBuilder<DiagnosticFinding>();
 
         // An empty device list counts as "no devices" only when the probe did not report
-        // "audio_devices_unavailable". Otherwise the else branch runs, and with an empty list it
-        // yields the no-default warning instead.
+        // "audio_devices_unavailable". A list that could not be read raises no device finding.
         if (!snapshot.ProbeErrors.Contains("audio_devices_unavailable") &&
             snapshot.CaptureDevices.IsEmpty)
         {
@@ -241,10 +240,10 @@ public sealed class MicrophoneDiagnosticTool : IDiagnosticTool
                 FindingSeverity.Error,
                 ["audio.microphone.device_count"]));
         }
-        else
+        else if (!snapshot.CaptureDevices.IsEmpty)
         {
-            // Reached when devices exist or the device list could not be read. A disabled default
-            // device outranks the missing-default case only because a default was found.
+            // Reached only when devices exist. A disabled default device outranks the
+            // missing-default case only because a default was found.
             AudioCaptureDeviceSnapshot? defaultDevice = snapshot.CaptureDevices
                 .FirstOrDefault(device => device.IsDefault);
 
