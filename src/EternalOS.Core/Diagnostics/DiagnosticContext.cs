@@ -1,3 +1,5 @@
+using System.Collections.Immutable;
+
 namespace EternalOS.Core.Diagnostics;
 
 /// <summary>
@@ -47,4 +49,4 @@ public sealed record DiagnosticFinding(
     string Code,
     string MessageResourceKey,
     FindingSeverity Severity,
-    System.Collections.Immutable.ImmutableArray<string> EvidenceIds);
+    ImmutableArray<string> EvidenceIds);
