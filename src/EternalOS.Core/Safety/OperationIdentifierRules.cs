@@ -23,7 +23,7 @@ internal static class OperationIdentifierRules
         {
             // Null and empty input also land here, because IsValid returns false for them.
             throw new ArgumentException(
-                "Operation IDs must contain 1-128 lower-case ASCII letters or digits, separated by single " +
+                $"Operation IDs must contain 1-{MaximumLength} lower-case ASCII letters or digits, separated by single " +
                 "'.', '_' or '-' characters.",
                 parameterName);
         }
