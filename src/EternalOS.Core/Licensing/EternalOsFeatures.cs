@@ -9,7 +9,7 @@ public sealed record ProductFeature(
 public static class EternalOsFeatures
 {
     /// <summary>
-    /// Offline-first production source-of-truth precedent: Free capabilities run locally and never consume cloud/API resources.
+    /// Free capabilities run locally and never consume cloud or API resources.
     /// </summary>
     public static ProductFeature LocalDiagnostics { get; } = new(
         "local.diagnostics",
